@@ -45,6 +45,13 @@ public static class Host
         return gameObject.AddComponent<T>();
     }
 
+    /// <summary>Runs a frame's visuals update and names the models in the character's LOD group.</summary>
+    public static string Drawn(Humanoid view)
+    {
+        view.gameObject.SendMessage("LateUpdate");
+        return string.Join(", ", view.GetComponent<LODGroup>().objects.Select(o => o.name));
+    }
+
     public static void Main()
     {
         Start();
@@ -54,11 +61,8 @@ public static class Host
         var other = Spawn<Player>(zdo, false);
         var inventory = player.GetInventory();
 
-        string Drawn(Player view) => string.Join(", ", view.GetComponent<LODGroup>().objects.Select(o => o.name));
         void Show(string step)
         {
-            player.gameObject.SendMessage("LateUpdate");
-            other.gameObject.SendMessage("LateUpdate");
             var worn = inventory.GetAllItems().Where(player.IsItemEquiped).Select(i => $"{i.m_dropPrefab.name} ({i.m_durability:0.00})");
             Console.WriteLine($"{step}: worn [{string.Join(", ", worn)}], weight {player.GetEquipmentWeight()}, drawn here [{Drawn(player)}], on another client [{Drawn(other)}]");
         }

@@ -61,12 +61,6 @@ public class BridgeTests : IClassFixture<Loaded>
     private static ItemDrop.ItemData Give(Humanoid humanoid, string prefab = Backpack) =>
         humanoid.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab));
 
-    private static string Drawn(Humanoid humanoid)
-    {
-        humanoid.gameObject.SendMessage("LateUpdate");
-        return string.Join(", ", humanoid.GetComponent<UnityEngine.LODGroup>().objects.Select(o => o.name));
-    }
-
     [Fact]
     public void LoadAddsTheSlot()
     {
@@ -80,7 +74,8 @@ public class BridgeTests : IClassFixture<Loaded>
     public void LoadFollowsTheSettingsAndExtraSlotsRoom()
     {
         var slots = ExtraSlots.API.Slots.ToList();
-        var postfixes = Harmony.GetPatchInfo(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.EquipItem))).Postfixes;
+        Patch[] Postfixes() => Harmony.GetPatchInfo(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.EquipItem))).Postfixes.ToArray();
+        var postfixes = Postfixes();
         try
         {
             Load("[General]\nSlot name = Pack");
@@ -91,7 +86,7 @@ public class BridgeTests : IClassFixture<Loaded>
             while (ExtraSlots.API.AddSlot("Other" + ExtraSlots.API.Slots.Count, () => "Other", _ => false, () => true)) { }
             Assert.Contains("no room for another custom slot", Load(""));
             Assert.Null(Slot);
-            Assert.Equal(postfixes, Harmony.GetPatchInfo(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.EquipItem))).Postfixes);
+            Assert.Equal(postfixes, Postfixes());
         }
         finally
         {
@@ -176,7 +171,7 @@ public class BridgeTests : IClassFixture<Loaded>
     {
         player.EquipItem(Give(player));
         Assert.Equal(Backpack.GetStableHashCode(), zdo.GetInt(BackKey));
-        Assert.Equal(Backpack, Drawn(player));
+        Assert.Equal(Backpack, Host.Drawn(player));
     }
 
     [Fact]
@@ -186,14 +181,14 @@ public class BridgeTests : IClassFixture<Loaded>
         player.EquipItem(backpack);
         var offline = Host.Spawn<Player>(null, false);
         offline.EquipItem(Give(offline));
-        Assert.Equal(Backpack, Drawn(Host.Spawn<Player>(zdo, false)));
-        Assert.Equal(Backpack, Drawn(offline));
+        Assert.Equal(Backpack, Host.Drawn(Host.Spawn<Player>(zdo, false)));
+        Assert.Equal(Backpack, Host.Drawn(offline));
 
-        Drawn(player);
+        Host.Drawn(player);
         var model = player.GetComponent<UnityEngine.LODGroup>().objects.Single();
         player.UnequipItem(backpack);
         Assert.Equal(0, zdo.GetInt(BackKey));
-        Assert.Equal("", Drawn(player));
+        Assert.Equal("", Host.Drawn(player));
         Assert.False(model);
     }
 
