@@ -27,7 +27,7 @@ public class ZDO
 
     public void Set(int key, int value) => ints[key] = value;
 
-    public int GetInt(int key, int defaultValue = 0) => ints.TryGetValue(key, out var value) ? value : defaultValue;
+    public int GetInt(int key) => ints.TryGetValue(key, out var value) ? value : 0;
 }
 
 /// <summary>Two views may share one ZDO: the owner's and another client's, which stands for the network sync.</summary>
