@@ -322,12 +322,12 @@ namespace CysaLia.WorkbenchPackExtraSlotsBridge
                 // Remote characters read the hash their owner wrote to the ZDO, so other players
                 // see the back model; without a valid ZDO the locally computed hash is used
                 // instead.
-                var item = zdo != null ? zdo.GetInt(BackKey) : back?.Local ?? 0;
+                var hash = zdo != null ? zdo.GetInt(BackKey) : back?.Local ?? 0;
 
                 // Rebuilding only when the shown hash differs keeps this per-frame postfix from
                 // destroying and re-attaching the mesh every update; zero on both sides means
                 // nothing to draw.
-                if ((back?.Shown ?? 0) == item) return;
+                if ((back?.Shown ?? 0) == hash) return;
                 back ??= backs.GetOrCreateValue(__instance);
 
                 // Old instances must leave the LOD group before being destroyed, or the group
@@ -343,11 +343,11 @@ namespace CysaLia.WorkbenchPackExtraSlotsBridge
                     back.Instances = null;
                 }
 
-                back.Shown = item;
+                back.Shown = hash;
                 // Passing the prefab hash as the item, -1 as the variant and 0 as the extra
                 // argument; the returned objects are kept so the next change can detach and
                 // destroy them.
-                if (item != 0) back.Instances = AttachArmor(__instance, item, -1, 0);
+                if (hash != 0) back.Instances = AttachArmor(__instance, hash, -1, 0);
                 // Runs even when the backpack was only removed, so the LOD group drops the
                 // destroyed renderers.
                 UpdateLodgroup(__instance);
