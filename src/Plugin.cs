@@ -77,7 +77,7 @@ namespace CysaLia.WorkbenchPackExtraSlotsBridge
 
             if (!slotOn.Value)
             {
-                Log.LogInfo($"Backpack slot is off; the workbench backpack stays a utility item.");
+                Log.LogInfo("Backpack slot is off; the workbench backpack stays a utility item.");
                 return;
             }
 
@@ -97,7 +97,7 @@ namespace CysaLia.WorkbenchPackExtraSlotsBridge
 
             // Optional: put the backpack on again after the bench is packed up.
             var benchPack = AccessTools.TypeByName("CysaLia.WorkbenchPack.PlacedBench");
-            var give = benchPack == null ? null : AccessTools.Method(benchPack, "Give", null, null);
+            var give = benchPack == null ? null : AccessTools.Method(benchPack, "Give");
             var settings = AccessTools.TypeByName("CysaLia.WorkbenchPack.Settings");
             // Both the patch target and the setting are read by reflection from the Workbench Pack
             // assembly; if either is missing, the re-wear feature is left out and the rest still
