@@ -96,8 +96,8 @@ namespace CysaLia.WorkbenchPackExtraSlotsBridge
             harmony.PatchAll(typeof(Plugin).Assembly);
 
             // Optional: put the backpack on again after the bench is packed up.
-            var benchPack = AccessTools.TypeByName("CysaLia.WorkbenchPack.PlacedBench");
-            var give = benchPack == null ? null : AccessTools.Method(benchPack, "Give");
+            var placedBench = AccessTools.TypeByName("CysaLia.WorkbenchPack.PlacedBench");
+            var give = placedBench == null ? null : AccessTools.Method(placedBench, "Give");
             var settings = AccessTools.TypeByName("CysaLia.WorkbenchPack.Settings");
             // Both the patch target and the setting are read by reflection from the Workbench Pack
             // assembly; if either is missing, the re-wear feature is left out and the rest still

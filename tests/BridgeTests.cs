@@ -1,4 +1,4 @@
-// The bridge's jobs (../shared/JOBS.md) and the checked mistakes they rest on, with the bridge loaded once as its host
+// The bridge's jobs and the checked mistakes they rest on, with the bridge loaded once as its host
 // loads it.
 using BepInEx;
 using BepInEx.Bootstrap;
